@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Transferly;
+
+public partial class App : Application
+{
+}

@@ -1,0 +1,21 @@
+using System.Net.Http;
+using System.Text.Json;
+
+namespace Transferly;
+
+/// <summary>
+/// Version and release time are kept as unparsed strings.
+/// </summary>
+internal sealed record ReleaseUpdateInfo(
+    string Version,
+    string Title,
+    string Summary,
+    string Url,
+    string UpdateType,
+    string Importance,
+    bool Required,
+    string MinSupportedVersion,
+    string ReleasedAt,
+    UpdateSeverity Severity);
+
+internal sealed record UpdateCheckResult(UpdateCheckStatus Status, ReleaseUpdateInfo? Info = null, string? Error = null);
