@@ -33,3 +33,13 @@ public sealed record BluetoothOfferStatus(
     string ReceiverFingerprint,
     string ReceiverPublicKeyBase64,
     string ReceiverSignatureBase64);
+
+/// <summary>
+/// The sender's handle on an offer: ReplyToken authorizes its status and authorize calls, and the
+/// receiver signs Challenge with ExpiresAt.
+/// </summary>
+public sealed record BluetoothOfferTicket(
+    string OfferId,
+    string ReplyToken,
+    DateTimeOffset ExpiresAt,
+    string Challenge);

@@ -524,9 +524,10 @@ public sealed class RelayClient : IDisposable
 
     /// <summary>
     /// Every request uses one URL with the operation in the "action" query parameter. Callers
-    /// append further parameters with '&amp;'.
+    /// append further parameters with '&amp;'. TRANSFERLY_RELAY_URL, when set, replaces BaseUrl.
     /// </summary>
-    private static string Endpoint(string action) => BaseUrl.TrimEnd('/') + "/?action=" + Uri.EscapeDataString(action);
+    private static string Endpoint(string action) =>
+        (Environment.GetEnvironmentVariable("TRANSFERLY_RELAY_URL") ?? BaseUrl).TrimEnd('/') + "/?action=" + Uri.EscapeDataString(action);
 
     private static void EnsureSuccess(HttpResponseMessage response, string body)
     {

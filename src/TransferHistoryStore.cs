@@ -85,3 +85,15 @@ public sealed class TransferHistoryStore
         File.Move(path, _path, true);
     }
 }
+
+public sealed class TransferHistoryEntry
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");
+    public DateTimeOffset Timestamp { get; set; }
+    public string Name { get; set; } = "";
+    public string Direction { get; set; } = "";
+    public string Peer { get; set; } = "";
+    public long Size { get; set; }
+    public string LocalPath { get; set; } = "";
+    public string Route { get; set; } = "";
+}

@@ -19,3 +19,19 @@ internal sealed record ReleaseUpdateInfo(
     UpdateSeverity Severity);
 
 internal sealed record UpdateCheckResult(UpdateCheckStatus Status, ReleaseUpdateInfo? Info = null, string? Error = null);
+
+internal enum UpdateCheckStatus
+{
+    Available,
+    UpToDate,
+    Skipped,
+    Failed,
+}
+
+internal enum UpdateSeverity
+{
+    Normal,
+    Major,
+    Important,
+    Breaking,
+}

@@ -1,0 +1,37 @@
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+
+namespace Transferly.Tests;
+
+/// <summary>
+/// Points HOME and the app's LocalApplicationData at a temporary folder before any store is used,
+/// so no test touches the real user's folders.
+/// </summary>
+internal static class TestEnvironment
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "transferly-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        // GetFolderPath answers "" for a folder that does not exist yet.
+        var data = Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        // Nothing listens there: a request that should never be made fails on this machine.
+        Environment.SetEnvironmentVariable("TRANSFERLY_RELAY_URL", "http://127.0.0.1:9/transferly/");
+    }
+
+    public static string Downloads => Path.Combine(Home, "Downloads", "Transferly");
+
+    /// <summary>
+    /// A second device's identity, made as DeviceIdentityStore makes one, but never stored.
+    /// </summary>
+    public static DeviceIdentity OtherIdentity()
+    {
+        using var rsa = RSA.Create(2048);
+        var publicKey = rsa.ExportSubjectPublicKeyInfo();
+        return new DeviceIdentity(Guid.NewGuid().ToString(), Convert.ToBase64String(publicKey),
+            Convert.ToBase64String(rsa.ExportPkcs8PrivateKey()), DeviceIdentityStore.Fingerprint(publicKey));
+    }
+}
