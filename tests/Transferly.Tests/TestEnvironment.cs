@@ -18,8 +18,17 @@ internal static class TestEnvironment
         var data = Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        // Nothing listens there: a request that should never be made fails on this machine.
-        Environment.SetEnvironmentVariable("TRANSFERLY_RELAY_URL", "http://127.0.0.1:9/transferly/");
+        Environment.SetEnvironmentVariable("TRANSFERLY_RELAY_URL", StartStubAsync().GetAwaiter().GetResult() + "/transferly/");
+    }
+
+    /// <summary>
+    /// Starts the relay and feed stand-in on 127.0.0.1 and answers its address.
+    /// </summary>
+    public static async Task<string> StartStubAsync(params string[] args)
+    {
+        var app = Transferly.Stubs.RelayStub.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. args]);
+        await app.StartAsync();
+        return app.Urls.First();
     }
 
     public static string Downloads => Path.Combine(Home, "Downloads", "Transferly");
