@@ -11,6 +11,11 @@ internal static class TestEnvironment
 {
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "transferly-tests-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>
+    /// The relay and feed stand-in that every test shares.
+    /// </summary>
+    public static string StubUrl { get; private set; } = "";
+
     [ModuleInitializer]
     internal static void Initialize()
     {
@@ -18,7 +23,8 @@ internal static class TestEnvironment
         var data = Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        Environment.SetEnvironmentVariable("TRANSFERLY_RELAY_URL", StartStubAsync().GetAwaiter().GetResult() + "/transferly/");
+        StubUrl = StartStubAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("TRANSFERLY_RELAY_URL", StubUrl + "/transferly/");
     }
 
     /// <summary>
