@@ -547,7 +547,7 @@ public sealed class RelayClient : IDisposable
         throw new HttpRequestException($"Relay HTTP {(int)response.StatusCode}: {message}");
     }
 
-    private static string MimeFor(string extension) => extension.ToLowerInvariant() switch
+    internal static string MimeFor(string extension) => extension.ToLowerInvariant() switch
     {
         ".jpg" or ".jpeg" => "image/jpeg",
         ".png" => "image/png",
