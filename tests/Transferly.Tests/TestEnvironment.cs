@@ -23,6 +23,7 @@ internal static class TestEnvironment
         var data = Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        Environment.SetEnvironmentVariable("TRANSFERLY_DISCOVERY_ADDRESS", "127.0.0.1");
         StubUrl = StartStubAsync().GetAwaiter().GetResult();
         Environment.SetEnvironmentVariable("TRANSFERLY_RELAY_URL", StubUrl + "/transferly/");
     }
