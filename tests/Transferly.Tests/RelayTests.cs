@@ -60,14 +60,27 @@ public class RelayTests
         using var sender = new RelayClient();
         using var receiver = new RelayClient();
         var receiverIdentity = TestEnvironment.OtherIdentity();
-        var receiverToken = NewToken();
+        using var senderRadio = new BluetoothDiscoveryService(TestEnvironment.OtherIdentity());
+        using var receiverRadio = new BluetoothDiscoveryService(receiverIdentity);
+        var receiverToken = receiverRadio.OwnToken;
+        await receiver.PublishBluetoothPresenceAsync(receiverToken, receiverIdentity.Fingerprint[..16], "Receiver PC", "Windows", "1.0.2");
+        NearbyPeer? seen = null;
+        senderRadio.PeerFound += found => seen = found;
+        receiverRadio.Start(true, true);
+        senderRadio.Start(true, true);
+        // As the window's ResolveBluetoothPeerAsync: the alias comes from the relay presence.
+        var presence = await sender.LookupBluetoothPresenceAsync(seen!);
         var peer = new NearbyPeer
         {
-            DeviceId = "bt:" + receiverToken,
-            RendezvousToken = receiverToken,
-            IdentityPrefix = receiverIdentity.Fingerprint[..16].ToLowerInvariant(),
-            Transport = "Bluetooth",
+            DeviceId = seen!.DeviceId,
+            Alias = presence!.Alias,
+            Platform = presence.Platform,
+            RendezvousToken = seen.RendezvousToken,
+            IdentityPrefix = seen.IdentityPrefix,
+            BluetoothAddress = seen.BluetoothAddress,
+            Transport = seen.Transport,
         };
+        Assert.Equal("Receiver PC", peer.Alias);
         var path = NewFile("handoff.bin", 70_000);
 
         await sender.RequireBluetoothRendezvousAsync();
