@@ -30,13 +30,6 @@ public class NearbyTransferTests
         return server;
     }
 
-    private static string NewFile(string name, int size)
-    {
-        var path = Path.Combine(Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "outbox", Guid.NewGuid().ToString("N"))).FullName, name);
-        File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(size));
-        return path;
-    }
-
     [Fact]
     public async Task FilesAreOfferedAcceptedAndArriveByteIdentical()
     {
@@ -48,7 +41,7 @@ public class NearbyTransferTests
         var progress = new List<TransferProgress>();
         client.Progress += progress.Add;
         var stem = Guid.NewGuid().ToString("N");
-        var paths = new[] { NewFile(stem + ".bin", 600_000), NewFile(stem + ".txt", 10) };
+        var paths = new[] { TestEnvironment.NewFile(stem + ".bin", 600_000), TestEnvironment.NewFile(stem + ".txt", 10) };
 
         await client.SendFilesAsync(PeerFor(_receiver), paths);
 
@@ -90,10 +83,26 @@ public class NearbyTransferTests
         var name = Guid.NewGuid().ToString("N") + ".bin";
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
-            () => new NearbyTransferClient(_sender, _recent).SendFilesAsync(PeerFor(_receiver), [NewFile(name, 1000)]));
+            () => new NearbyTransferClient(_sender, _recent).SendFilesAsync(PeerFor(_receiver), [TestEnvironment.NewFile(name, 1000)]));
 
         Assert.Contains("declined", error.Message);
         Assert.Empty(Directory.Exists(TestEnvironment.Downloads) ? Directory.GetFiles(TestEnvironment.Downloads, name + "*") : []);
+    }
+
+    [Fact]
+    public async Task CancellingTheTokenEndsASendThatWaitsForADecision()
+    {
+        await using var server = await StartServerAsync();
+        var offered = new TaskCompletionSource();
+        server.Incoming += _ => offered.TrySetResult();
+        using var cancel = new CancellationTokenSource();
+        var send = new NearbyTransferClient(_sender, _recent).SendFilesAsync(
+            PeerFor(_receiver), [TestEnvironment.NewFile(Guid.NewGuid().ToString("N"), 1000)], cancel.Token);
+
+        await offered.Task.WaitAsync(Wait);
+        cancel.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => send);
     }
 
     [Fact]

@@ -5,14 +5,6 @@ namespace Transferly.Tests;
 
 public class RelayTests
 {
-    private static string NewFile(string name, int size)
-    {
-        var folder = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "outbox", Guid.NewGuid().ToString("N"))).FullName;
-        var path = Path.Combine(folder, name);
-        File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(size));
-        return path;
-    }
-
     private static string NewToken() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4));
 
     [Fact]
@@ -22,7 +14,7 @@ public class RelayTests
         using var joiner = new RelayClient();
         using var scanner = new RelayClient();
         var session = await creator.CreateAsync();
-        var files = new[] { NewFile("photo.png", 300_000), NewFile("notes.txt", 1_234) };
+        var files = new[] { TestEnvironment.NewFile("photo.png", 300_000), TestEnvironment.NewFile("notes.txt", 1_234) };
         foreach (var file in files) await creator.UploadAsync(session, file, "windows-creator");
 
         var joined = await joiner.JoinAsync(session.Code.ToLowerInvariant(), session.Pin);
@@ -81,7 +73,7 @@ public class RelayTests
             Transport = seen.Transport,
         };
         Assert.Equal("Receiver PC", peer.Alias);
-        var path = NewFile("handoff.bin", 70_000);
+        var path = TestEnvironment.NewFile("handoff.bin", 70_000);
 
         await sender.RequireBluetoothRendezvousAsync();
         var session = await sender.CreateAsync();

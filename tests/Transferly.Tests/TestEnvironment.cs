@@ -21,6 +21,7 @@ internal static class TestEnvironment
     {
         // GetFolderPath answers "" for a folder that does not exist yet.
         var data = Directory.CreateDirectory(Path.Combine(Home, ".local", "share")).FullName;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Home, true); } catch { } };
         Environment.SetEnvironmentVariable("HOME", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         Environment.SetEnvironmentVariable("TRANSFERLY_DISCOVERY_ADDRESS", "127.0.0.1");
@@ -36,6 +37,17 @@ internal static class TestEnvironment
         var app = Transferly.Stubs.RelayStub.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. args]);
         await app.StartAsync();
         return app.Urls.First();
+    }
+
+    /// <summary>
+    /// A file of random bytes under the given name, in a folder of its own.
+    /// </summary>
+    public static string NewFile(string name, int size)
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Home, "outbox", Guid.NewGuid().ToString("N"))).FullName;
+        var path = Path.Combine(folder, name);
+        File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(size));
+        return path;
     }
 
     public static string Downloads => Path.Combine(Home, "Downloads", "Transferly");
