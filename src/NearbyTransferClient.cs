@@ -32,8 +32,7 @@ public sealed class NearbyTransferClient
         {
             var info = new FileInfo(path);
             files.Add((path, info.Name, info.Length));
-            await using var input = info.OpenRead();
-            var sha256 = Convert.ToHexString(await SHA256.HashDataAsync(input, cancellationToken)).ToLowerInvariant();
+            var sha256 = await RelayClient.ComputeSha256Async(path, cancellationToken);
             manifest.Add(new { name = info.Name, mime = RelayClient.MimeFor(info.Extension), size = info.Length, sha256 });
         }
         long total = files.Sum(file => file.Size);
