@@ -15,8 +15,8 @@ public sealed class NearbyTransferServer : IAsyncDisposable
     private readonly DeviceIdentity _identity;
     private readonly RecentPeerStore _recent;
     private readonly CancellationTokenSource _cts = new();
+    // The value is 1 once CancelActiveTransfers has closed that client.
     private readonly ConcurrentDictionary<TcpClient, byte> _activeClients = new();
-    private int _cancelRequested;
     private TcpListener? _listener;
     private Task? _acceptLoop;
 
@@ -63,9 +63,9 @@ public sealed class NearbyTransferServer : IAsyncDisposable
 
     public void CancelActiveTransfers()
     {
-        Interlocked.Exchange(ref _cancelRequested, 1);
         foreach (var client in _activeClients.Keys)
         {
+            _activeClients.TryUpdate(client, 1, 0);
             try { client.Close(); } catch { }
         }
     }
@@ -76,10 +76,10 @@ public sealed class NearbyTransferServer : IAsyncDisposable
         // any stage. The finally block always removes it again.
         _activeClients.TryAdd(client, 0);
         using var _ = client;
-        client.NoDelay = true;
-        using var stream = client.GetStream();
         try
         {
+            client.NoDelay = true;
+            using var stream = client.GetStream();
             using var hello = await NearbyWire.ReadInitialFrameAsync(stream, cancellationToken);
             if (hello is null) return;
             var root = hello.RootElement;
@@ -312,11 +312,9 @@ public sealed class NearbyTransferServer : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            // Exchange also resets the flag, so one CancelActiveTransfers call marks only the
-            // first failing transfer as cancelled. Closing a socket usually surfaces as an
-            // IOException, not OperationCanceledException, so the flag is what classifies that
-            // failure as a cancellation.
-            if (Interlocked.Exchange(ref _cancelRequested, 0) == 1 || ex is OperationCanceledException)
+            // Closing a socket usually surfaces as an IOException, not OperationCanceledException,
+            // so this client's cancel mark is what classifies that failure as a cancellation.
+            if (_activeClients.TryGetValue(client, out var cancelled) && cancelled == 1 || ex is OperationCanceledException)
             {
                 Status?.Invoke("Transfer cancelled");
             }

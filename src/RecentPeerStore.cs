@@ -81,8 +81,13 @@ public sealed class RecentPeerStore
     private IReadOnlyList<RecentPeer> LoadUnlocked()
     {
         // A missing or unreadable file reads as empty, so the next save replaces its contents.
+        // Entries lacking a fingerprint or key are dropped, as in Load.
         if (!File.Exists(_path)) return Array.Empty<RecentPeer>();
-        try { return System.Text.Json.JsonSerializer.Deserialize<List<RecentPeer>>(File.ReadAllText(_path), JsonOptions.Web) ?? new(); }
+        try
+        {
+            return (System.Text.Json.JsonSerializer.Deserialize<List<RecentPeer>>(File.ReadAllText(_path), JsonOptions.Web) ?? new())
+                .Where(x => !string.IsNullOrWhiteSpace(x.Fingerprint) && !string.IsNullOrWhiteSpace(x.PublicKeyBase64)).ToList();
+        }
         catch { return Array.Empty<RecentPeer>(); }
     }
     /// <summary>

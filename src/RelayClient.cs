@@ -16,10 +16,15 @@ public sealed class RelayClient : IDisposable
     public const long MaxSessionBytes = 2L * 1024 * 1024 * 1024;
 
     /// <summary>
-    /// One client is shared by all calls. The 90-second timeout covers each whole request,
-    /// including a streamed upload, and a download up to the response headers.
+    /// One client is shared by all calls but the upload. The 90-second timeout covers each whole
+    /// request, and a download up to the response headers.
     /// </summary>
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(90) };
+    /// <summary>
+    /// A streamed upload of up to 500 MB can take longer than 90 seconds, so it has no timeout of
+    /// its own; its cancellation token ends it.
+    /// </summary>
+    private readonly HttpClient _upload = new() { Timeout = Timeout.InfiniteTimeSpan };
 
     public async Task RequireBluetoothRendezvousAsync(CancellationToken cancellationToken = default)
     {
@@ -444,7 +449,7 @@ public sealed class RelayClient : IDisposable
         // The length comes from the earlier FileInfo, so the request advertises the size the file
         // had when it was checked.
         content.Headers.ContentLength = file.Length;
-        using var response = await _http.PostAsync(endpoint, content, cancellationToken);
+        using var response = await _upload.PostAsync(endpoint, content, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
         EnsureSuccess(response, body);
         using var document = JsonDocument.Parse(body);
@@ -563,7 +568,11 @@ public sealed class RelayClient : IDisposable
     };
 
     /// <summary>
-    /// Disposing ends all in-flight requests on the shared client.
+    /// Disposing ends all in-flight requests on both clients.
     /// </summary>
-    public void Dispose() => _http.Dispose();
+    public void Dispose()
+    {
+        _http.Dispose();
+        _upload.Dispose();
+    }
 }

@@ -66,10 +66,11 @@ public sealed class TransferHistoryStore
         try
         {
             if (!File.Exists(_path)) return new();
-            // A corrupt file yields an empty list, so the next Add overwrites it.
+            // A corrupt file yields an empty list, so the next Add overwrites it. A file that
+            // cannot be read throws, so Add keeps the history instead of replacing it.
             return JsonSerializer.Deserialize<List<TransferHistoryEntry>>(File.ReadAllText(_path), JsonOptions.Web) ?? new();
         }
-        catch
+        catch (JsonException)
         {
             return new();
         }

@@ -102,14 +102,15 @@ public partial class MainWindow : Window
             foreach (var file in files)
                 RecordHistory("Received", file.Name, peer.Alias, file.Size, file.LocalPath, "Nearby");
             RefreshHistory();
-            EndActiveTransfer();
+            // An outgoing transfer that is still running keeps its token and Cancel button.
+            if (_activeTransferCts is null) EndActiveTransfer();
         });
         _nearbyServer.Status += message => Dispatcher.Invoke(() =>
         {
             SetStatus(message);
             // Cancellation is detected from the status text because the server reports it only as
             // a message.
-            if (message.Contains("cancelled", StringComparison.OrdinalIgnoreCase)) EndActiveTransfer();
+            if (message.Contains("cancelled", StringComparison.OrdinalIgnoreCase) && _activeTransferCts is null) EndActiveTransfer();
             RefreshRecent();
         });
         _nearbyServer.Error += message => Dispatcher.Invoke(() => SetStatus(message));
@@ -408,7 +409,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Files are yielded with full paths, and folders are expanded recursively. Missing paths are
-    /// skipped, and so are folders that cannot be enumerated.
+    /// skipped, and so are folders and subfolders that cannot be enumerated.
     /// </summary>
     private static IEnumerable<String> ExpandPaths(IEnumerable<String> paths)
     {
@@ -421,7 +422,7 @@ public partial class MainWindow : Window
             }
             if (!Directory.Exists(path)) continue;
             IEnumerable<String> enumerated;
-            try { enumerated = Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories); }
+            try { enumerated = Directory.EnumerateFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }); }
             catch { continue; }
             foreach (var file in enumerated) yield return file;
         }
@@ -892,11 +893,11 @@ public partial class MainWindow : Window
         {
             RelayResult.Visibility = Visibility.Collapsed;
             RelayQrImage.Source = null;
-            // Any current session is ended without checking ownership, then replaced. An end that
-            // fails is ignored.
+            // Any current session is replaced. Only a session this app created is ended; a joined
+            // one belongs to the other device. An end that fails is ignored.
             if (_relaySession is not null)
             {
-                try { await _relay.EndAsync(_relaySession, token); }
+                try { if (_relayOwnsSession) await _relay.EndAsync(_relaySession, token); }
                 catch { /* Best-effort cleanup. */ }
                 _relaySession = null;
             }
@@ -1114,7 +1115,7 @@ public partial class MainWindow : Window
                 prefix,
                 Environment.MachineName,
                 "Windows",
-                "1.0.2");
+                ReleaseUpdateChecker.CurrentVersion);
         }
         catch { /* Internet is optional; local discovery still works. */ }
     }
@@ -1238,7 +1239,8 @@ public partial class MainWindow : Window
     /// <summary>
     /// Treats two peers as the same device only if their platforms match. Beyond that, it accepts
     /// equal fingerprints, a fingerprint that starts with the other side's prefix, or equal
-    /// prefixes. As a last resort it compares aliases.
+    /// prefixes. As a last resort, when one side has neither fingerprint nor prefix, it compares
+    /// aliases.
     /// </summary>
     internal static Boolean SameDeviceIdentity(NearbyPeer first, NearbyPeer second)
     {
@@ -1251,6 +1253,9 @@ public partial class MainWindow : Window
             && second.Fingerprint.StartsWith(first.IdentityPrefix, StringComparison.OrdinalIgnoreCase)) return true;
         if (!String.IsNullOrWhiteSpace(first.IdentityPrefix) && !String.IsNullOrWhiteSpace(second.IdentityPrefix)
             && first.IdentityPrefix.Equals(second.IdentityPrefix, StringComparison.OrdinalIgnoreCase)) return true;
+        // Both sides carry an identity that was compared above and differs, so they are two devices.
+        if ((!String.IsNullOrWhiteSpace(first.Fingerprint) || !String.IsNullOrWhiteSpace(first.IdentityPrefix))
+            && (!String.IsNullOrWhiteSpace(second.Fingerprint) || !String.IsNullOrWhiteSpace(second.IdentityPrefix))) return false;
 
         // Alias matching accepts an exact case-insensitive match. It also accepts a prefix match,
         // but only when both aliases are at least 4 characters. For example, "Desk" matches

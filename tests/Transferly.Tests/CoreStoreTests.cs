@@ -23,6 +23,9 @@ public class CoreStoreTests
     {
         var store = new RecentPeerStore();
         var identity = TestEnvironment.OtherIdentity();
+        // An entry stored without a fingerprint is passed over, as Load passes it over.
+        File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Transferly", "recent-devices.json"),
+            """[{"alias":"Old","fingerprint":null,"publicKeyBase64":"AA=="}]""");
         Assert.False(store.IsTrusted(identity.Fingerprint));
         store.SetTrusted(identity.Fingerprint, true);
         Assert.False(store.IsTrusted(identity.Fingerprint));
