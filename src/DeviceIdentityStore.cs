@@ -29,8 +29,8 @@ public static class DeviceIdentityStore
                     // A public key that fails to import throws here. The catch then falls through,
                     // and a fresh identity overwrites the file, so peers see a new fingerprint.
                     rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(stored.PublicKey), out _);
-                    var fp0 = Fingerprint(Convert.FromBase64String(stored.PublicKey));
-                    return new DeviceIdentity(stored.DeviceId, stored.PublicKey, stored.PrivateKey, fp0);
+                    return new DeviceIdentity(stored.DeviceId, stored.PublicKey, stored.PrivateKey,
+                        Fingerprint(Convert.FromBase64String(stored.PublicKey)));
                 }
             }
             catch { }

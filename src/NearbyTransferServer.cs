@@ -243,18 +243,18 @@ public sealed class NearbyTransferServer : IAsyncDisposable
                     while (true)
                     {
                         using var frame = await NearbyWire.ReadFrameAsync(stream, cancellationToken);
-                        var root2 = frame.RootElement;
-                        string type = root2.GetProperty("type").GetString() ?? "";
+                        var frameRoot = frame.RootElement;
+                        string type = frameRoot.GetProperty("type").GetString() ?? "";
                         if (type == "file-end")
                         {
-                            if (root2.GetProperty("index").GetInt32() != index) throw new InvalidDataException("Unexpected file end");
+                            if (frameRoot.GetProperty("index").GetInt32() != index) throw new InvalidDataException("Unexpected file end");
                             break;
                         }
                         if (type != "chunk") throw new InvalidDataException("Unexpected Nearby payload frame");
-                        if (root2.GetProperty("index").GetInt32() != index || root2.GetProperty("chunk").GetInt32() != chunkIndex)
+                        if (frameRoot.GetProperty("index").GetInt32() != index || frameRoot.GetProperty("chunk").GetInt32() != chunkIndex)
                             throw new InvalidDataException("Unexpected chunk order");
-                        int plainSize = root2.GetProperty("plainSize").GetInt32();
-                        int cipherSize = root2.GetProperty("cipherSize").GetInt32();
+                        int plainSize = frameRoot.GetProperty("plainSize").GetInt32();
+                        int cipherSize = frameRoot.GetProperty("cipherSize").GetInt32();
                         // Each ciphertext must be exactly the plaintext length plus a 16-byte tag,
                         // and plaintext must be 1 to 262144 bytes. This bounds the buffer
                         // allocated for every chunk before any bytes are read from the socket.
@@ -263,7 +263,7 @@ public sealed class NearbyTransferServer : IAsyncDisposable
                         // size declared in the manifest. The manifest total has already been
                         // capped, which limits disk use for the whole transfer.
                         if (fileDone + plainSize > file.Size) throw new InvalidDataException("File payload exceeds declared size");
-                        byte[] iv = Convert.FromBase64String(root2.GetProperty("iv").GetString() ?? "");
+                        byte[] iv = Convert.FromBase64String(frameRoot.GetProperty("iv").GetString() ?? "");
                         if (iv.Length != 12) throw new InvalidDataException("Invalid chunk IV");
                         byte[] cipher = new byte[cipherSize];
                         await NearbyWire.ReadExactAsync(stream, cipher, cancellationToken);

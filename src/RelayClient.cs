@@ -478,10 +478,10 @@ public sealed class RelayClient : IDisposable
     {
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
-        var url = root.TryGetProperty("url", out var shortUrl) ? shortUrl.GetString() ?? "" : "";
+        var url = root.TryGetProperty("url", out var rawUrl) ? rawUrl.GetString() ?? "" : "";
         // The link priority is short_url, then url. qr_url and share_url each fall back to that
         // shared link when absent or null.
-        var shareUrl = root.TryGetProperty("short_url", out var preferred) ? preferred.GetString() ?? url : url;
+        var shareUrl = root.TryGetProperty("short_url", out var shortUrl) ? shortUrl.GetString() ?? url : url;
         var qrUrl = root.TryGetProperty("qr_url", out var directQr) ? directQr.GetString() ?? shareUrl : shareUrl;
         var canonicalUrl = root.TryGetProperty("share_url", out var canonicalJoinUrl)
             ? canonicalJoinUrl.GetString() ?? shareUrl

@@ -78,12 +78,12 @@ public sealed class TransferHistoryStore
 
     private void SaveUnlocked(IEnumerable<TransferHistoryEntry> items)
     {
-        var temp = JsonSerializer.Serialize(items, JsonOptions.Web);
-        var path = _path + ".tmp";
-        File.WriteAllText(path, temp);
+        var json = JsonSerializer.Serialize(items, JsonOptions.Web);
+        var tempPath = _path + ".tmp";
+        File.WriteAllText(tempPath, json);
         // Writing to a temp file and then moving it over the target means a failed write never
         // leaves a half-written history file.
-        File.Move(path, _path, true);
+        File.Move(tempPath, _path, true);
     }
 }
 
