@@ -563,7 +563,7 @@ public partial class MainWindow : Window
         if (!await ValidateRelaySelectionAsync()) return;
         if (String.IsNullOrWhiteSpace(peer.RendezvousToken))
         {
-            SetStatus($"Bluetooth device is no longer available - scan again");
+            SetStatus("Bluetooth device is no longer available - scan again");
             return;
         }
 
@@ -1401,14 +1401,14 @@ public partial class MainWindow : Window
         {
             if (!File.Exists(file)) continue;
             var size = new FileInfo(file).Length;
-            if (size > 500L * 1024 * 1024)
+            if (size > RelayClient.MaxFileBytes)
             {
                 await ShowAppDialogAsync("Internet transfer limit", $"{Path.GetFileName(file)} is larger than the 500 MB per-file Internet Relay limit.\n\nUse Nearby on the same Wi-Fi/LAN for larger local transfers.", "Close");
                 return false;
             }
             total += size;
         }
-        if (total > 2048L * 1024 * 1024)
+        if (total > RelayClient.MaxSessionBytes)
         {
             await ShowAppDialogAsync("Internet transfer limit", "This selection is larger than the 2 GB Internet Relay session limit.\n\nUse Nearby on the same Wi-Fi/LAN for larger local transfers.", "Close");
             return false;
