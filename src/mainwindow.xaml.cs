@@ -24,28 +24,28 @@ public partial class MainWindow : Window
     private readonly NearbyTransferServer _nearbyServer;
     private readonly NearbyTransferClient _nearbyClient;
     private readonly RelayClient _relay = new();
-    private readonly List<String> _selectedFiles = new();
+    private readonly List<string> _selectedFiles = new();
     private readonly System.Windows.Threading.DispatcherTimer _pruneTimer =
         new() { Interval = TimeSpan.FromSeconds(5) };
     private readonly System.Windows.Threading.DispatcherTimer _relayTimer =
         new() { Interval = TimeSpan.FromSeconds(4) };
     private readonly System.Windows.Threading.DispatcherTimer _bluetoothOfferTimer =
         new() { Interval = TimeSpan.FromSeconds(3) };
-    private String _historyFilter = "all";
+    private string _historyFilter = "all";
     private DateTimeOffset _lastBluetoothPresencePublish = DateTimeOffset.MinValue;
     private Forms.NotifyIcon? _tray;
     private RelaySession? _relaySession;
-    private Boolean _relayOwnsSession;
-    private readonly String _relayOrigin;
-    private Boolean _allowExit;
-    private Boolean _busy;
+    private bool _relayOwnsSession;
+    private readonly string _relayOrigin;
+    private bool _allowExit;
+    private bool _busy;
     private IncomingTransferRequest? _pendingIncomingRequest;
     private CancellationTokenSource? _activeTransferCts;
     private TaskCompletionSource<bool>? _dialogCompletion;
     private TaskCompletionSource<TransferRouteChoice?>? _routeDialogCompletion;
-    private Boolean _dialogCanCancel = true;
-    private Boolean _bluetoothOfferPollBusy;
-    private String? _pendingBluetoothOfferId;
+    private bool _dialogCanCancel = true;
+    private bool _bluetoothOfferPollBusy;
+    private string? _pendingBluetoothOfferId;
 
     public ObservableCollection<NearbyPeer> NearbyDevices { get; } = new();
     public ObservableCollection<RecentPeer> RecentDevices { get; } = new();
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
     /// Startup order: the server listens before discovery announces, so peers that reply can
     /// connect. A failure stops the steps after it, but the update check still runs.
     /// </summary>
-    private async void MainWindow_Loaded(Object sender, RoutedEventArgs e)
+    private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -153,12 +153,12 @@ public partial class MainWindow : Window
         _ = CheckForUpdatesAsync(manual: false);
     }
 
-    private void ShowSend_Click(Object sender, RoutedEventArgs e) => SetSection("send");
-    private void ShowTransfers_Click(Object sender, RoutedEventArgs e) => SetSection("transfers");
-    private void ShowInternet_Click(Object sender, RoutedEventArgs e) => SetSection("internet");
-    private void ShowDevices_Click(Object sender, RoutedEventArgs e) => SetSection("devices");
+    private void ShowSend_Click(object sender, RoutedEventArgs e) => SetSection("send");
+    private void ShowTransfers_Click(object sender, RoutedEventArgs e) => SetSection("transfers");
+    private void ShowInternet_Click(object sender, RoutedEventArgs e) => SetSection("internet");
+    private void ShowDevices_Click(object sender, RoutedEventArgs e) => SetSection("devices");
 
-    private void SetSection(String section)
+    private void SetSection(string section)
     {
         SendPanel.Visibility = section == "send" ? Visibility.Visible : Visibility.Collapsed;
         TransfersPanel.Visibility = section == "transfers" ? Visibility.Visible : Visibility.Collapsed;
@@ -180,13 +180,13 @@ public partial class MainWindow : Window
         if (section == "transfers") RefreshHistory();
     }
 
-    private async void CheckUpdates_Click(Object sender, RoutedEventArgs e)
+    private async void CheckUpdates_Click(object sender, RoutedEventArgs e)
         => await CheckForUpdatesAsync(manual: true);
 
     /// <summary>
     /// The disabled button doubles as a guard, so a startup check and a manual check never overlap.
     /// </summary>
-    private async Task CheckForUpdatesAsync(Boolean manual)
+    private async Task CheckForUpdatesAsync(bool manual)
     {
         if (!CheckUpdatesButton.IsEnabled) return;
         CheckUpdatesButton.IsEnabled = false;
@@ -248,12 +248,12 @@ public partial class MainWindow : Window
                 UpdateSeverity.Major => "Major update available",
                 _ => "Update available",
             };
-        var details = new List<String> { update.UpdateType.ToUpperInvariant() };
-        if (!String.Equals(update.Importance, "normal", StringComparison.OrdinalIgnoreCase)) details.Add(update.Importance.ToUpperInvariant());
-        if (!String.IsNullOrWhiteSpace(update.ReleasedAt)) details.Add(update.ReleasedAt);
-        var note = String.Join(" · ", details);
+        var details = new List<string> { update.UpdateType.ToUpperInvariant() };
+        if (!string.Equals(update.Importance, "normal", StringComparison.OrdinalIgnoreCase)) details.Add(update.Importance.ToUpperInvariant());
+        if (!string.IsNullOrWhiteSpace(update.ReleasedAt)) details.Add(update.ReleasedAt);
+        var note = string.Join(" · ", details);
         if (update.Required)
-            note += String.IsNullOrWhiteSpace(update.MinSupportedVersion)
+            note += string.IsNullOrWhiteSpace(update.MinSupportedVersion)
                 ? "\nThis update is required to keep Transferly compatible."
                 : "\nTransferly " + update.MinSupportedVersion + " or newer is required.";
         // A required update hides "Later" and blocks Escape, so the dialog can only be confirmed.
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         else
         {
             IncomingSummary.Text = $"{request.Files.Count} file(s) - {HumanBytes(request.TotalBytes)}";
-            IncomingPreview.Text = String.Join("\n", request.Files.Take(6).Select(x => $"{x.Name}  -  {HumanBytes(x.Size)}"));
+            IncomingPreview.Text = string.Join("\n", request.Files.Take(6).Select(x => $"{x.Name}  -  {HumanBytes(x.Size)}"));
             if (request.Files.Count > 6) IncomingPreview.Text += $"\n+ {request.Files.Count - 6} more";
             IncomingAcceptButton.Content = "Accept transfer";
         }
@@ -341,7 +341,7 @@ public partial class MainWindow : Window
     /// The pending field is cleared before Accept runs, so the expiry timer treats the request as
     /// handled.
     /// </summary>
-    private void AcceptIncoming_Click(Object sender, RoutedEventArgs e)
+    private void AcceptIncoming_Click(object sender, RoutedEventArgs e)
     {
         var request = _pendingIncomingRequest;
         _pendingIncomingRequest = null;
@@ -349,7 +349,7 @@ public partial class MainWindow : Window
         request?.Accept();
     }
 
-    private void DeclineIncoming_Click(Object sender, RoutedEventArgs e)
+    private void DeclineIncoming_Click(object sender, RoutedEventArgs e)
     {
         var request = _pendingIncomingRequest;
         _pendingIncomingRequest = null;
@@ -357,7 +357,7 @@ public partial class MainWindow : Window
         request?.Decline();
     }
 
-    private async void Scan_Click(Object sender, RoutedEventArgs e)
+    private async void Scan_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -371,9 +371,9 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ChooseFiles_Click(Object sender, RoutedEventArgs e) => ChooseFiles();
+    private void ChooseFiles_Click(object sender, RoutedEventArgs e) => ChooseFiles();
 
-    private Boolean ChooseFiles()
+    private bool ChooseFiles()
     {
         var dialog = new OpenFileDialog { Multiselect = true, Title = "Choose files to send" };
         if (dialog.ShowDialog(this) != true) return false;
@@ -381,22 +381,22 @@ public partial class MainWindow : Window
         return _selectedFiles.Count > 0;
     }
 
-    private void Window_DragOver(Object sender, DragEventArgs e)
+    private void Window_DragOver(object sender, DragEventArgs e)
     {
         e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
         e.Handled = true;
     }
 
-    private void Window_Drop(Object sender, DragEventArgs e)
+    private void Window_Drop(object sender, DragEventArgs e)
     {
-        if (e.Data.GetData(DataFormats.FileDrop) is String[] paths) AddPaths(paths);
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] paths) AddPaths(paths);
     }
 
     /// <summary>
     /// Duplicates are compared without regard to case. Adding stops once the selection holds 500
     /// files, including files added by earlier calls.
     /// </summary>
-    private void AddPaths(IEnumerable<String> paths)
+    private void AddPaths(IEnumerable<string> paths)
     {
         foreach (var path in ExpandPaths(paths))
         {
@@ -411,7 +411,7 @@ public partial class MainWindow : Window
     /// Files are yielded with full paths, and folders are expanded recursively. Missing paths are
     /// skipped, and so are folders and subfolders that cannot be enumerated.
     /// </summary>
-    private static IEnumerable<String> ExpandPaths(IEnumerable<String> paths)
+    private static IEnumerable<string> ExpandPaths(IEnumerable<string> paths)
     {
         foreach (var path in paths)
         {
@@ -421,14 +421,14 @@ public partial class MainWindow : Window
                 continue;
             }
             if (!Directory.Exists(path)) continue;
-            IEnumerable<String> enumerated;
+            IEnumerable<string> enumerated;
             try { enumerated = Directory.EnumerateFiles(path, "*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }); }
             catch { continue; }
             foreach (var file in enumerated) yield return file;
         }
     }
 
-    private void ClearFiles_Click(Object sender, RoutedEventArgs e)
+    private void ClearFiles_Click(object sender, RoutedEventArgs e)
     {
         _selectedFiles.Clear();
         UpdateSelectedFiles();
@@ -458,16 +458,16 @@ public partial class MainWindow : Window
         return Task.FromResult<TransferRouteChoice?>(null);
     }
 
-    private void RouteDirect_Click(Object sender, RoutedEventArgs e)
+    private void RouteDirect_Click(object sender, RoutedEventArgs e)
         => CompleteRouteDialog(TransferRouteChoice.DirectWifi);
 
-    private void RouteInternet_Click(Object sender, RoutedEventArgs e)
+    private void RouteInternet_Click(object sender, RoutedEventArgs e)
         => CompleteRouteDialog(TransferRouteChoice.Internet);
 
-    private void RouteCancel_Click(Object sender, RoutedEventArgs e)
+    private void RouteCancel_Click(object sender, RoutedEventArgs e)
         => CompleteRouteDialog(null);
 
-    private void RouteDialogOverlay_KeyDown(Object sender, System.Windows.Input.KeyEventArgs e)
+    private void RouteDialogOverlay_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         if (e.Key != System.Windows.Input.Key.Escape) return;
         e.Handled = true;
@@ -486,7 +486,7 @@ public partial class MainWindow : Window
         completion?.TrySetResult(result);
     }
 
-    private async void SendFiles_Click(Object sender, RoutedEventArgs e)
+    private async void SendFiles_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: NearbyPeer peer }) return;
         if (_selectedFiles.Count == 0 && !ChooseFiles()) return;
@@ -561,7 +561,7 @@ public partial class MainWindow : Window
         if (_busy) return;
         if (_selectedFiles.Count == 0 && !ChooseFiles()) return;
         if (!await ValidateRelaySelectionAsync()) return;
-        if (String.IsNullOrWhiteSpace(peer.RendezvousToken))
+        if (string.IsNullOrWhiteSpace(peer.RendezvousToken))
         {
             SetStatus("Bluetooth device is no longer available - scan again");
             return;
@@ -682,7 +682,7 @@ public partial class MainWindow : Window
             // An empty offer id asks for any pending offer addressed to this device's own
             // Bluetooth token.
             var offer = await _relay.PollBluetoothOfferAsync(_bluetoothDiscovery.OwnToken, "");
-            if (offer is null || String.IsNullOrWhiteSpace(offer.Id)) return;
+            if (offer is null || string.IsNullOrWhiteSpace(offer.Id)) return;
             _pendingBluetoothOfferId = offer.Id;
             if (!IsVisible)
             {
@@ -734,7 +734,7 @@ public partial class MainWindow : Window
                     if (latest.Status.Equals("authorized", StringComparison.OrdinalIgnoreCase)
                         || latest.Status.Equals("joined", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (String.IsNullOrWhiteSpace(latest.QrUrl))
+                        if (string.IsNullOrWhiteSpace(latest.QrUrl))
                             throw new InvalidDataException("Nearby Internet handoff authorization is incomplete");
                         authorizedOffer = latest;
                         break;
@@ -790,7 +790,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void SendClipboard_Click(Object sender, RoutedEventArgs e)
+    private async void SendClipboard_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: NearbyPeer peer }) return;
         if (!peer.HasDirectWifi)
@@ -817,7 +817,7 @@ public partial class MainWindow : Window
         finally { _busy = false; }
     }
 
-    private void ToggleTrust_Click(Object sender, RoutedEventArgs e)
+    private void ToggleTrust_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: RecentPeer recent }) return;
         var trusted = !recent.Trusted;
@@ -826,7 +826,7 @@ public partial class MainWindow : Window
         SetStatus(trusted ? $"{recent.Alias} is now trusted" : $"Trust removed for {recent.Alias}");
     }
 
-    private async void Forget_Click(Object sender, RoutedEventArgs e)
+    private async void Forget_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: RecentPeer recent }) return;
         var forget = await ShowAppDialogAsync($"Forget {recent.Alias}?", "This removes the saved device and its trust setting from this PC.", "Forget device", "Cancel", destructive: true, note: "Transferred files and transfer history will not be deleted.");
@@ -836,10 +836,10 @@ public partial class MainWindow : Window
         SetStatus($"Forgot {recent.Alias}");
     }
 
-    private async void RecentDevicesInfo_Click(Object sender, RoutedEventArgs e)
+    private async void RecentDevicesInfo_Click(object sender, RoutedEventArgs e)
         => await ShowAppDialogAsync("Recent devices", "Devices you have transferred with are remembered here so you can reconnect quickly.", "Got it", null, false, "Trusted devices can be accepted automatically when Always accept is enabled. Only trust devices you own or recognize.");
 
-    private async void SendRecentFiles_Click(Object sender, RoutedEventArgs e)
+    private async void SendRecentFiles_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: RecentPeer recent }) return;
         if (_selectedFiles.Count == 0 && !ChooseFiles()) return;
@@ -850,7 +850,7 @@ public partial class MainWindow : Window
         await SendFilesWithRouteChoiceAsync(peer);
     }
 
-    private async void SendRecentClipboard_Click(Object sender, RoutedEventArgs e)
+    private async void SendRecentClipboard_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: RecentPeer recent }) return;
         var peer = NearbyDevices.FirstOrDefault(x => x.Fingerprint.Equals(recent.Fingerprint, StringComparison.OrdinalIgnoreCase))
@@ -872,7 +872,7 @@ public partial class MainWindow : Window
         finally { _busy = false; }
     }
 
-    private async void InternetTransfer_Click(Object sender, RoutedEventArgs e)
+    private async void InternetTransfer_Click(object sender, RoutedEventArgs e)
     {
         SetSection("internet");
         if (_busy) return;
@@ -925,7 +925,7 @@ public partial class MainWindow : Window
         finally { EndActiveTransfer(); }
     }
 
-    private async void JoinRelay_Click(Object sender, RoutedEventArgs e)
+    private async void JoinRelay_Click(object sender, RoutedEventArgs e)
     {
         if (_busy) return;
         if (!await ValidateRelaySelectionAsync()) return;
@@ -990,10 +990,10 @@ public partial class MainWindow : Window
         catch { /* Transient network error. */ }
     }
 
-    private async void RefreshRelay_Click(Object sender, RoutedEventArgs e)
+    private async void RefreshRelay_Click(object sender, RoutedEventArgs e)
         => await RefreshRelayFilesAsync();
 
-    private async void DownloadRelayFile_Click(Object sender, RoutedEventArgs e)
+    private async void DownloadRelayFile_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: RelayFile file } || _relaySession is null || _busy) return;
         _busy = true;
@@ -1010,7 +1010,7 @@ public partial class MainWindow : Window
         finally { EndActiveTransfer(); _busy = false; }
     }
 
-    private async void DownloadAllRelay_Click(Object sender, RoutedEventArgs e)
+    private async void DownloadAllRelay_Click(object sender, RoutedEventArgs e)
     {
         if (_relaySession is null || RelayFiles.Count == 0 || _busy) return;
         _busy = true;
@@ -1033,20 +1033,20 @@ public partial class MainWindow : Window
         finally { EndActiveTransfer(); _busy = false; }
     }
 
-    private void CopyRelay_Click(Object sender, RoutedEventArgs e)
+    private void CopyRelay_Click(object sender, RoutedEventArgs e)
     {
         if (_relaySession is null) return;
         // The access code line is added only when the session has a PIN.
-        var invite = String.IsNullOrWhiteSpace(_relaySession.Pin)
+        var invite = string.IsNullOrWhiteSpace(_relaySession.Pin)
             ? "Transferly: " + _relaySession.ShareUrl
             : "Transferly: " + _relaySession.ShareUrl + "\nAccess code: " + _relaySession.Pin;
         System.Windows.Clipboard.SetText(invite);
         SetStatus("Transfer invite copied");
     }
 
-    private void OpenRelay_Click(Object sender, RoutedEventArgs e)
+    private void OpenRelay_Click(object sender, RoutedEventArgs e)
     {
-        if (_relaySession is null || String.IsNullOrWhiteSpace(_relaySession.ShareUrl)) return;
+        if (_relaySession is null || string.IsNullOrWhiteSpace(_relaySession.ShareUrl)) return;
         try { Process.Start(new ProcessStartInfo { FileName = _relaySession.ShareUrl, UseShellExecute = true }); }
         catch (Exception ex) { SetStatus("Could not open transfer link: " + ex.Message); }
     }
@@ -1055,7 +1055,7 @@ public partial class MainWindow : Window
     /// UI state is cleared before the remote end call, so the screen resets even if the call is
     /// slow or fails. Only an owned session is ended remotely.
     /// </summary>
-    private async void EndRelay_Click(Object sender, RoutedEventArgs e)
+    private async void EndRelay_Click(object sender, RoutedEventArgs e)
     {
         var current = _relaySession;
         var ownedSession = _relayOwnsSession;
@@ -1080,9 +1080,9 @@ public partial class MainWindow : Window
     /// CacheOption OnLoad reads the stream before it is disposed, and Freeze makes the image usable
     /// across threads.
     /// </summary>
-    private static BitmapImage CreateQrImage(String value)
+    private static BitmapImage CreateQrImage(string value)
     {
-        if (String.IsNullOrWhiteSpace(value))
+        if (string.IsNullOrWhiteSpace(value))
             throw new InvalidDataException("Relay returned no QR URL");
         using var generator = new QRCodeGenerator();
         using var qrData = generator.CreateQrCode(value, QRCodeGenerator.ECCLevel.Q);
@@ -1126,7 +1126,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ResolveBluetoothPeerAsync(NearbyPeer peer)
     {
-        if (!peer.HasInternetRendezvous || String.IsNullOrWhiteSpace(peer.IdentityPrefix)) return;
+        if (!peer.HasInternetRendezvous || string.IsNullOrWhiteSpace(peer.IdentityPrefix)) return;
         try
         {
             var presence = await _relay.LookupBluetoothPresenceAsync(peer);
@@ -1134,8 +1134,8 @@ public partial class MainWindow : Window
             var resolved = new NearbyPeer
             {
                 DeviceId = peer.DeviceId,
-                Alias = String.IsNullOrWhiteSpace(presence.Alias) ? peer.Alias : presence.Alias,
-                Platform = String.IsNullOrWhiteSpace(presence.Platform) ? peer.Platform : presence.Platform,
+                Alias = string.IsNullOrWhiteSpace(presence.Alias) ? peer.Alias : presence.Alias,
+                Platform = string.IsNullOrWhiteSpace(presence.Platform) ? peer.Platform : presence.Platform,
                 AppVersion = presence.AppVersion,
                 ProtocolVersion = peer.ProtocolVersion,
                 Ip = peer.Ip,
@@ -1160,7 +1160,7 @@ public partial class MainWindow : Window
         // Picks the more useful display name. A non-empty name beats an empty one. A specific name
         // beats one ending in " device". Otherwise the longer name wins, so "Alex's laptop" is
         // kept over "Alex".
-        static String BetterAlias(String current, String incoming)
+        static string BetterAlias(string current, string incoming)
         {
             var currentText = current.Trim();
             var incomingText = incoming.Trim();
@@ -1181,33 +1181,33 @@ public partial class MainWindow : Window
         static NearbyPeer Merge(NearbyPeer current, NearbyPeer incoming)
         {
             var ipPeer = incoming.HasDirectWifi ? incoming : current.HasDirectWifi ? current : null;
-            var fingerprint = !String.IsNullOrWhiteSpace(incoming.Fingerprint) ? incoming.Fingerprint : current.Fingerprint;
-            var publicKey = !String.IsNullOrWhiteSpace(incoming.PublicKeyBase64) ? incoming.PublicKeyBase64 : current.PublicKeyBase64;
-            var token = !String.IsNullOrWhiteSpace(incoming.RendezvousToken) ? incoming.RendezvousToken : current.RendezvousToken;
+            var fingerprint = !string.IsNullOrWhiteSpace(incoming.Fingerprint) ? incoming.Fingerprint : current.Fingerprint;
+            var publicKey = !string.IsNullOrWhiteSpace(incoming.PublicKeyBase64) ? incoming.PublicKeyBase64 : current.PublicKeyBase64;
+            var token = !string.IsNullOrWhiteSpace(incoming.RendezvousToken) ? incoming.RendezvousToken : current.RendezvousToken;
             // The identity prefix falls back to the first 16 characters of the fingerprint,
             // lowercased. This matches the prefix that PublishBluetoothPresenceAsync publishes for
             // this device, so SameDeviceIdentity can match it against a Bluetooth sighting.
-            var prefix = !String.IsNullOrWhiteSpace(incoming.IdentityPrefix) ? incoming.IdentityPrefix
-                : !String.IsNullOrWhiteSpace(current.IdentityPrefix) ? current.IdentityPrefix
+            var prefix = !string.IsNullOrWhiteSpace(incoming.IdentityPrefix) ? incoming.IdentityPrefix
+                : !string.IsNullOrWhiteSpace(current.IdentityPrefix) ? current.IdentityPrefix
                 : fingerprint.Length >= 16 ? fingerprint[..16].ToLowerInvariant() : "";
             // DeviceId follows whichever side supplied the fingerprint. With no fingerprint but a
             // rendezvous token, it becomes "bt:" plus the token, which keeps Bluetooth-only peers
             // keyed by their token.
             return new NearbyPeer
             {
-                DeviceId = !String.IsNullOrWhiteSpace(fingerprint)
-                    ? (!String.IsNullOrWhiteSpace(incoming.Fingerprint) ? incoming.DeviceId : current.DeviceId)
-                    : !String.IsNullOrWhiteSpace(token) ? "bt:" + token : incoming.DeviceId,
+                DeviceId = !string.IsNullOrWhiteSpace(fingerprint)
+                    ? (!string.IsNullOrWhiteSpace(incoming.Fingerprint) ? incoming.DeviceId : current.DeviceId)
+                    : !string.IsNullOrWhiteSpace(token) ? "bt:" + token : incoming.DeviceId,
                 Alias = BetterAlias(current.Alias, incoming.Alias),
-                Platform = !String.IsNullOrWhiteSpace(incoming.Platform) ? incoming.Platform : current.Platform,
-                AppVersion = !String.IsNullOrWhiteSpace(incoming.AppVersion) ? incoming.AppVersion : current.AppVersion,
+                Platform = !string.IsNullOrWhiteSpace(incoming.Platform) ? incoming.Platform : current.Platform,
+                AppVersion = !string.IsNullOrWhiteSpace(incoming.AppVersion) ? incoming.AppVersion : current.AppVersion,
                 ProtocolVersion = Math.Max(current.ProtocolVersion, incoming.ProtocolVersion),
                 Ip = ipPeer?.Ip ?? "",
                 Port = ipPeer?.Port ?? 0,
                 Fingerprint = fingerprint,
                 PublicKeyBase64 = publicKey,
                 LastSeen = current.LastSeen > incoming.LastSeen ? current.LastSeen : incoming.LastSeen,
-                Transport = ipPeer is not null ? "Wi-Fi" : !String.IsNullOrWhiteSpace(token) ? "Bluetooth" : incoming.Transport,
+                Transport = ipPeer is not null ? "Wi-Fi" : !string.IsNullOrWhiteSpace(token) ? "Bluetooth" : incoming.Transport,
                 RendezvousToken = token,
                 BluetoothAddress = incoming.BluetoothAddress != 0 ? incoming.BluetoothAddress : current.BluetoothAddress,
                 IdentityPrefix = prefix,
@@ -1233,7 +1233,7 @@ public partial class MainWindow : Window
         NearbyDevices.Add(merged);
         SortNearby();
         NoDevicesCard.Visibility = NearbyDevices.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-        if (!String.IsNullOrWhiteSpace(merged.Fingerprint)) RefreshRecent();
+        if (!string.IsNullOrWhiteSpace(merged.Fingerprint)) RefreshRecent();
     }
 
     /// <summary>
@@ -1242,20 +1242,20 @@ public partial class MainWindow : Window
     /// prefixes. As a last resort, when one side has neither fingerprint nor prefix, it compares
     /// aliases.
     /// </summary>
-    internal static Boolean SameDeviceIdentity(NearbyPeer first, NearbyPeer second)
+    internal static bool SameDeviceIdentity(NearbyPeer first, NearbyPeer second)
     {
         if (!first.Platform.Equals(second.Platform, StringComparison.OrdinalIgnoreCase)) return false;
-        if (!String.IsNullOrWhiteSpace(first.Fingerprint) && !String.IsNullOrWhiteSpace(second.Fingerprint)
+        if (!string.IsNullOrWhiteSpace(first.Fingerprint) && !string.IsNullOrWhiteSpace(second.Fingerprint)
             && first.Fingerprint.Equals(second.Fingerprint, StringComparison.OrdinalIgnoreCase)) return true;
-        if (!String.IsNullOrWhiteSpace(first.Fingerprint) && !String.IsNullOrWhiteSpace(second.IdentityPrefix)
+        if (!string.IsNullOrWhiteSpace(first.Fingerprint) && !string.IsNullOrWhiteSpace(second.IdentityPrefix)
             && first.Fingerprint.StartsWith(second.IdentityPrefix, StringComparison.OrdinalIgnoreCase)) return true;
-        if (!String.IsNullOrWhiteSpace(second.Fingerprint) && !String.IsNullOrWhiteSpace(first.IdentityPrefix)
+        if (!string.IsNullOrWhiteSpace(second.Fingerprint) && !string.IsNullOrWhiteSpace(first.IdentityPrefix)
             && second.Fingerprint.StartsWith(first.IdentityPrefix, StringComparison.OrdinalIgnoreCase)) return true;
-        if (!String.IsNullOrWhiteSpace(first.IdentityPrefix) && !String.IsNullOrWhiteSpace(second.IdentityPrefix)
+        if (!string.IsNullOrWhiteSpace(first.IdentityPrefix) && !string.IsNullOrWhiteSpace(second.IdentityPrefix)
             && first.IdentityPrefix.Equals(second.IdentityPrefix, StringComparison.OrdinalIgnoreCase)) return true;
         // Both sides carry an identity that was compared above and differs, so they are two devices.
-        if ((!String.IsNullOrWhiteSpace(first.Fingerprint) || !String.IsNullOrWhiteSpace(first.IdentityPrefix))
-            && (!String.IsNullOrWhiteSpace(second.Fingerprint) || !String.IsNullOrWhiteSpace(second.IdentityPrefix))) return false;
+        if ((!string.IsNullOrWhiteSpace(first.Fingerprint) || !string.IsNullOrWhiteSpace(first.IdentityPrefix))
+            && (!string.IsNullOrWhiteSpace(second.Fingerprint) || !string.IsNullOrWhiteSpace(second.IdentityPrefix))) return false;
 
         // Alias matching accepts an exact case-insensitive match. It also accepts a prefix match,
         // but only when both aliases are at least 4 characters. For example, "Desk" matches
@@ -1313,7 +1313,7 @@ public partial class MainWindow : Window
         UpdateHistoryFilterButtons();
     }
 
-    private void RecordHistory(String direction, String name, String peer, Int64 size, String localPath, String route)
+    private void RecordHistory(string direction, string name, string peer, long size, string localPath, string route)
     {
         _historyStore.Add(new TransferHistoryEntry
         {
@@ -1327,11 +1327,11 @@ public partial class MainWindow : Window
         });
     }
 
-    private void HistoryAll_Click(Object sender, RoutedEventArgs e) => SetHistoryFilter("all");
-    private void HistoryReceived_Click(Object sender, RoutedEventArgs e) => SetHistoryFilter("received");
-    private void HistorySent_Click(Object sender, RoutedEventArgs e) => SetHistoryFilter("sent");
+    private void HistoryAll_Click(object sender, RoutedEventArgs e) => SetHistoryFilter("all");
+    private void HistoryReceived_Click(object sender, RoutedEventArgs e) => SetHistoryFilter("received");
+    private void HistorySent_Click(object sender, RoutedEventArgs e) => SetHistoryFilter("sent");
 
-    private void SetHistoryFilter(String filter)
+    private void SetHistoryFilter(string filter)
     {
         _historyFilter = filter;
         RefreshHistory();
@@ -1347,7 +1347,7 @@ public partial class MainWindow : Window
         HistorySentButton.Background = _historyFilter == "sent" ? active : inactive;
     }
 
-    private async void ClearHistory_Click(Object sender, RoutedEventArgs e)
+    private async void ClearHistory_Click(object sender, RoutedEventArgs e)
     {
         if (_historyStore.Load().Count == 0) return;
         var clear = await ShowAppDialogAsync("Clear transfer history?", "This removes the transfer history from this PC.", "Clear history", "Cancel", destructive: true, note: "Your transferred files will not be deleted.");
@@ -1357,10 +1357,10 @@ public partial class MainWindow : Window
         SetStatus("Transfer history cleared");
     }
 
-    private void OpenHistoryFile_Click(Object sender, RoutedEventArgs e)
+    private void OpenHistoryFile_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement { Tag: TransferHistoryEntry item }) return;
-        if (String.IsNullOrWhiteSpace(item.LocalPath) || !File.Exists(item.LocalPath))
+        if (string.IsNullOrWhiteSpace(item.LocalPath) || !File.Exists(item.LocalPath))
         {
             SetStatus("The local file is no longer available");
             return;
@@ -1379,7 +1379,7 @@ public partial class MainWindow : Window
     /// A click on the status bar opens Transfers, unless the click came from a button inside it,
     /// such as Cancel.
     /// </summary>
-    private void StatusBar_Click(Object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void StatusBar_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         for (DependencyObject? source = e.OriginalSource as DependencyObject; source is not null;
              source = System.Windows.Media.VisualTreeHelper.GetParent(source))
@@ -1394,9 +1394,9 @@ public partial class MainWindow : Window
     /// Enforces the relay limits before any upload starts: 500 MiB (524,288,000 bytes) per file and
     /// 2 GiB (2,147,483,648 bytes) in total. Missing files are skipped rather than counted.
     /// </summary>
-    private async Task<Boolean> ValidateRelaySelectionAsync()
+    private async Task<bool> ValidateRelaySelectionAsync()
     {
-        Int64 total = 0;
+        long total = 0;
         foreach (var file in _selectedFiles)
         {
             if (!File.Exists(file)) continue;
@@ -1420,8 +1420,8 @@ public partial class MainWindow : Window
     /// Only one app dialog exists at a time. Opening a new one resolves the previous one as false,
     /// so its awaiting caller treats it as declined.
     /// </summary>
-    private Task<bool> ShowAppDialogAsync(String title, String message, String primaryText,
-        String? secondaryText = null, Boolean destructive = false, String? note = null, Boolean allowCancel = true)
+    private Task<bool> ShowAppDialogAsync(string title, string message, string primaryText,
+        string? secondaryText = null, bool destructive = false, string? note = null, bool allowCancel = true)
     {
         _dialogCompletion?.TrySetResult(false);
         // Continuations run asynchronously, so the caller's code does not run inside the button
@@ -1431,14 +1431,14 @@ public partial class MainWindow : Window
         AppDialogTitle.Text = title;
         AppDialogMessage.Text = message;
         AppDialogNote.Text = note ?? "";
-        AppDialogNote.Visibility = String.IsNullOrWhiteSpace(note) ? Visibility.Collapsed : Visibility.Visible;
+        AppDialogNote.Visibility = string.IsNullOrWhiteSpace(note) ? Visibility.Collapsed : Visibility.Visible;
         AppDialogPrimaryButton.Content = primaryText;
         AppDialogPrimaryButton.Style = (Style)FindResource(destructive ? "DangerButton" : "PrimaryButton");
         _dialogCanCancel = allowCancel;
 
         // With no secondary text, the primary button spans all three columns but stays 180 wide
         // and right-aligned. The two-button layout restores stretch and automatic width.
-        if (String.IsNullOrWhiteSpace(secondaryText))
+        if (string.IsNullOrWhiteSpace(secondaryText))
         {
             AppDialogSecondaryButton.Visibility = Visibility.Collapsed;
             Grid.SetColumn(AppDialogPrimaryButton, 0);
@@ -1452,7 +1452,7 @@ public partial class MainWindow : Window
             AppDialogSecondaryButton.Visibility = Visibility.Visible;
             Grid.SetColumn(AppDialogPrimaryButton, 2);
             Grid.SetColumnSpan(AppDialogPrimaryButton, 1);
-            AppDialogPrimaryButton.Width = Double.NaN;
+            AppDialogPrimaryButton.Width = double.NaN;
             AppDialogPrimaryButton.HorizontalAlignment = HorizontalAlignment.Stretch;
         }
 
@@ -1461,17 +1461,17 @@ public partial class MainWindow : Window
         return _dialogCompletion.Task;
     }
 
-    private void AppDialogPrimary_Click(Object sender, RoutedEventArgs e) => CompleteAppDialog(true);
-    private void AppDialogSecondary_Click(Object sender, RoutedEventArgs e) => CompleteAppDialog(false);
+    private void AppDialogPrimary_Click(object sender, RoutedEventArgs e) => CompleteAppDialog(true);
+    private void AppDialogSecondary_Click(object sender, RoutedEventArgs e) => CompleteAppDialog(false);
 
-    private void AppDialogOverlay_KeyDown(Object sender, System.Windows.Input.KeyEventArgs e)
+    private void AppDialogOverlay_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         if (e.Key != System.Windows.Input.Key.Escape || !_dialogCanCancel) return;
         e.Handled = true;
         CompleteAppDialog(false);
     }
 
-    private void CompleteAppDialog(Boolean result)
+    private void CompleteAppDialog(bool result)
     {
         AppDialogOverlay.Visibility = Visibility.Collapsed;
         var completion = _dialogCompletion;
@@ -1520,7 +1520,7 @@ public partial class MainWindow : Window
     /// Cancels both outgoing work through the token and incoming transfers through the server.
     /// Marking the click handled stops the status bar click from switching section.
     /// </summary>
-    private void CancelTransfer_Click(Object sender, RoutedEventArgs e)
+    private void CancelTransfer_Click(object sender, RoutedEventArgs e)
     {
         e.Handled = true;
         _activeTransferCts?.Cancel();
@@ -1530,8 +1530,8 @@ public partial class MainWindow : Window
 
     private void ApplyRelaySession(RelaySession session)
     {
-        RelayCode.Text = String.IsNullOrWhiteSpace(session.Code) ? "------" : session.Code.ToUpperInvariant();
-        RelayPin.Text = String.IsNullOrWhiteSpace(session.Pin) ? "No access code" : ChunkPin(session.Pin);
+        RelayCode.Text = string.IsNullOrWhiteSpace(session.Code) ? "------" : session.Code.ToUpperInvariant();
+        RelayPin.Text = string.IsNullOrWhiteSpace(session.Pin) ? "No access code" : ChunkPin(session.Pin);
         RelayUrl.Text = session.ShareUrl;
         RelayQrImage.Source = CreateQrImage(session.QrUrl);
         RelayResult.Visibility = Visibility.Visible;
@@ -1555,15 +1555,15 @@ public partial class MainWindow : Window
             return;
         }
         RelayExpiry.Text = remaining.TotalMinutes >= 1
-            ? $"Expires in {Math.Max(1, (Int32)Math.Ceiling(remaining.TotalMinutes))} min"
-            : $"Expires in {Math.Max(1, (Int32)Math.Ceiling(remaining.TotalSeconds))} sec";
+            ? $"Expires in {Math.Max(1, (int)Math.Ceiling(remaining.TotalMinutes))} min"
+            : $"Expires in {Math.Max(1, (int)Math.Ceiling(remaining.TotalSeconds))} sec";
     }
 
     /// <summary>
     /// Error messages about expiry, decline or cancel are never treated as connectivity failures,
     /// even when the exception type would match.
     /// </summary>
-    private static Boolean IsInternetConnectivityFailure(Exception error)
+    private static bool IsInternetConnectivityFailure(Exception error)
     {
         var text = error.Message ?? "";
         if (text.Contains("expired", StringComparison.OrdinalIgnoreCase)
@@ -1582,7 +1582,7 @@ public partial class MainWindow : Window
     /// The checks run in order and the first match wins. Cancel therefore takes priority over every
     /// other text, and the generic "connection was lost" comes last.
     /// </summary>
-    private static String FriendlyTransferError(Exception error, String action)
+    private static string FriendlyTransferError(Exception error, string action)
     {
         var text = error.Message ?? "";
         if (error is OperationCanceledException || text.Contains("cancel", StringComparison.OrdinalIgnoreCase))
@@ -1610,7 +1610,7 @@ public partial class MainWindow : Window
     /// Mirrors the connection checks in FriendlyTransferError, but excludes cases where retrying
     /// over the relay would not help.
     /// </summary>
-    private static Boolean ShouldOfferRelayFallback(Exception error)
+    private static bool ShouldOfferRelayFallback(Exception error)
     {
         var text = error.Message ?? "";
         if (error is OperationCanceledException) return false;
@@ -1622,10 +1622,10 @@ public partial class MainWindow : Window
             || text.Contains("connect", StringComparison.OrdinalIgnoreCase);
     }
 
-    private void SelectedFilesList_MouseDoubleClick(Object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void SelectedFilesList_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         => OpenSelectedFile();
 
-    private void SelectedFilesList_KeyDown(Object sender, System.Windows.Input.KeyEventArgs e)
+    private void SelectedFilesList_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         if (e.Key != System.Windows.Input.Key.Enter) return;
         e.Handled = true;
@@ -1647,7 +1647,7 @@ public partial class MainWindow : Window
             }
 
             var folder = Path.GetDirectoryName(path);
-            if (!String.IsNullOrWhiteSpace(folder) && Directory.Exists(folder))
+            if (!string.IsNullOrWhiteSpace(folder) && Directory.Exists(folder))
             {
                 Process.Start(new ProcessStartInfo { FileName = folder, UseShellExecute = true });
                 SetStatus("The file is no longer available - opened its folder instead");
@@ -1681,7 +1681,7 @@ public partial class MainWindow : Window
             : $"{_selectedFiles.Count} file(s) - {HumanBytes(total)} ready for relay";
     }
 
-    private void SetStatus(String text) => StatusText.Text = text;
+    private void SetStatus(string text) => StatusText.Text = text;
 
     private void SetupTray()
     {
@@ -1740,7 +1740,7 @@ public partial class MainWindow : Window
     /// Closing the window only hides it to the tray, so receiving continues. Only ExitApp sets
     /// _allowExit and really closes.
     /// </summary>
-    private void MainWindow_Closing(Object? sender, CancelEventArgs e)
+    private void MainWindow_Closing(object? sender, CancelEventArgs e)
     {
         if (_allowExit) return;
         e.Cancel = true;
@@ -1763,7 +1763,7 @@ public partial class MainWindow : Window
     /// Timers stop first so no tick runs against disposed services. The owned relay session is
     /// ended before the relay client is disposed.
     /// </summary>
-    private async void MainWindow_Closed(Object? sender, EventArgs e)
+    private async void MainWindow_Closed(object? sender, EventArgs e)
     {
         _pruneTimer.Stop();
         _relayTimer.Stop();
@@ -1785,12 +1785,12 @@ public partial class MainWindow : Window
     /// <summary>
     /// Splits a 6-character PIN as "123 456". Any other length is shown unchanged.
     /// </summary>
-    private static String ChunkPin(String pin) => pin.Length == 6 ? $"{pin[..3]} {pin[3..]}" : pin;
+    private static string ChunkPin(string pin) => pin.Length == 6 ? $"{pin[..3]} {pin[3..]}" : pin;
 
     /// <summary>
     /// Uses 1024-based units. For example, 1536 gives "1.5 KB" and 3,221,225,472 gives "3.00 GB".
     /// </summary>
-    private static String HumanBytes(Int64 value)
+    private static string HumanBytes(long value)
     {
         if (value < 1024) return value + " B";
         var kb = value / 1024.0;
